@@ -17,6 +17,7 @@ using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Text;
 using System.Windows.Forms;
+using IDeviceContext = PaintDotNet.Direct2D1.IDeviceContext;
 
 namespace ApplyMaskEffect
 {
@@ -32,6 +33,11 @@ namespace ApplyMaskEffect
 
         [DllImport("user32.dll", CharSet = CharSet.Unicode)]
         private static extern int LoadString(IntPtr hInstance, uint uID, StringBuilder lpBuffer, int nBufferMax);
+
+        public ApplyMaskEffectPlugin()
+            : base(StaticName, StaticIcon, SubmenuName, new GpuImageEffectOptions() { Flags = EffectFlags.Configurable })
+        {
+        }
 
         public static string StaticName
         {
