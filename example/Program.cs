@@ -1,0 +1,92 @@
+// The host's part, played as Paint.NET plays it: loads ApplyMask.dll, shows the effect's menu
+// entry, about box and dialog, and hands it the settings as its token.
+using PaintDotNet;
+using PaintDotNet.AppModel;
+using PaintDotNet.Effects;
+using PaintDotNet.Effects.Gpu;
+using PaintDotNet.IndirectUI;
+using PaintDotNet.PropertySystem;
+using System;
+using System.Collections.Generic;
+using System.ComponentModel.Design;
+using System.Drawing;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+
+namespace ApplyMaskExample
+{
+    public static class Program
+    {
+        public static int Main(string[] args)
+        {
+            List<EffectLayer> layers = new List<EffectLayer>();
+            List<string> settings = new List<string>();
+            int currentLayer = 0;
+            for (int i = 0; i < args.Length; i++)
+            {
+                if (args[i] == "--layer")
+                {
+                    currentLayer = int.Parse(args[++i]);
+                }
+                else if (args[i].Contains("="))
+                {
+                    settings.Add(args[i]);
+                }
+                else
+                {
+                    layers.Add(new EffectLayer(Path.GetFileNameWithoutExtension(args[i]), new Bitmap(args[i])));
+                }
+            }
+
+            if (layers.Count == 0)
+            {
+                Console.WriteLine("usage: ApplyMaskExample.exe LAYER.png... [--layer N] [Name=Value]...");
+                return 1;
+            }
+
+            Assembly plugin = Assembly.LoadFrom(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ApplyMask.dll"));
+            PropertyBasedGpuImageEffect effect = PluginLoader.CreateEffect(plugin);
+            Console.WriteLine("Menu: Effects > " + effect.SubMenuName + " > " + effect.Name + ", icon " + effect.Image.Width + "x" + effect.Image.Height);
+            IPluginSupportInfo info = PluginLoader.CreateSupportInfo(effect.GetType());
+            Console.WriteLine("About: " + info.DisplayName + " " + info.Version + " by " + info.Author + ", " + info.Copyright + ", " + info.WebsiteUri);
+
+            ServiceContainer services = new ServiceContainer();
+            services.AddService(typeof(IShellService), new ShellService());
+            effect.Services = services;
+            effect.Environment = new EffectEnvironment(new EffectDocument(layers), currentLayer);
+
+            PropertyCollection props = effect.CreatePropertyCollection();
+            ControlInfo dialog = effect.CreateConfigUI(props);
+            PropertyCollection window = effect.CreateWindowProperties();
+            Console.WriteLine("Dialog: " + window[ControlInfoPropertyNames.WindowTitle].Value);
+            Console.WriteLine("  help button: " + window[ControlInfoPropertyNames.WindowHelpContentType].Value + ", " + window[ControlInfoPropertyNames.WindowHelpContent].Value);
+            foreach (PropertyControlInfo control in dialog.Controls)
+            {
+                Console.WriteLine("  " + control.ControlType + " \"" + control.ControlValues[ControlInfoPropertyNames.DisplayName] + "\": " + DisplayName(control, control.Property.Value));
+                StaticListChoiceProperty list = control.Property as StaticListChoiceProperty;
+                foreach (object choice in list == null ? new object[0] : list.ValueChoices)
+                {
+                    Console.WriteLine("    " + choice + ": " + DisplayName(control, choice));
+                }
+            }
+
+            // Taken as given, like a saved token: the effect itself handles a value out of range.
+            foreach (string[] setting in settings.Select(s => s.Split(new char[] { '=' }, 2)))
+            {
+                Property property = props[setting[0]];
+                property.Value = property.Value is Enum ? Enum.Parse(property.Value.GetType(), setting[1]) : Convert.ChangeType(setting[1], property.Value.GetType());
+            }
+
+            effect.Token = props;
+            Console.WriteLine("Token: " + string.Join(", ", effect.Token.Select(p => p.Name + "=" + p.Value)));
+            return 0;
+        }
+
+        private static string DisplayName(PropertyControlInfo control, object value)
+        {
+            string displayName;
+            return control.ValueDisplayNames.TryGetValue(value, out displayName) ? displayName : value.ToString();
+        }
+    }
+}
