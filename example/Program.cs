@@ -1,7 +1,8 @@
 // The host's part, played as Paint.NET plays it: loads ApplyMask.dll, shows the effect's menu
-// entry, about box and dialog, and hands it the settings as its token.
+// entry, about box and dialog, hands it the settings as its token, and renders its output.
 using PaintDotNet;
 using PaintDotNet.AppModel;
+using PaintDotNet.Direct2D1;
 using PaintDotNet.Effects;
 using PaintDotNet.Effects.Gpu;
 using PaintDotNet.IndirectUI;
@@ -10,6 +11,7 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel.Design;
 using System.Drawing;
+using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -23,11 +25,17 @@ namespace ApplyMaskExample
             List<EffectLayer> layers = new List<EffectLayer>();
             List<string> settings = new List<string>();
             int currentLayer = 0;
+            string outputFile = null;
+            Size size = Size.Empty;
             for (int i = 0; i < args.Length; i++)
             {
                 if (args[i] == "--layer")
                 {
                     currentLayer = int.Parse(args[++i]);
+                }
+                else if (args[i] == "--out")
+                {
+                    outputFile = args[++i];
                 }
                 else if (args[i].Contains("="))
                 {
@@ -35,13 +43,15 @@ namespace ApplyMaskExample
                 }
                 else
                 {
-                    layers.Add(new EffectLayer(Path.GetFileNameWithoutExtension(args[i]), new Bitmap(args[i])));
+                    Bitmap bitmap = new Bitmap(args[i]);
+                    size = bitmap.Size;
+                    layers.Add(new EffectLayer(Path.GetFileNameWithoutExtension(args[i]), bitmap));
                 }
             }
 
             if (layers.Count == 0)
             {
-                Console.WriteLine("usage: ApplyMaskExample.exe LAYER.png... [--layer N] [Name=Value]...");
+                Console.WriteLine("usage: ApplyMaskExample.exe LAYER.png... [--layer N] [--out RESULT.png] [Name=Value]...");
                 return 1;
             }
 
@@ -80,6 +90,28 @@ namespace ApplyMaskExample
 
             effect.Token = props;
             Console.WriteLine("Token: " + string.Join(", ", effect.Token.Select(p => p.Name + "=" + p.Value)));
+            GpuImageEffectRenderInfo renderInfo = effect.InitializeRenderInfo();
+            Console.WriteLine("Render info: input " + renderInfo.InputAlphaMode + ", output " + renderInfo.OutputAlphaMode + ", " + renderInfo.ColorContext);
+            IDeviceImage output = effect.CreateOutput(new DeviceContext());
+            if (outputFile != null)
+            {
+                using (Bitmap result = new Bitmap(size.Width, size.Height))
+                {
+                    for (int y = 0; y < size.Height; y++)
+                    {
+                        for (int x = 0; x < size.Width; x++)
+                        {
+                            int[] pixel = output.GetPixel(x, y).Select(channel => (int)Math.Round(channel * 255)).ToArray();
+                            result.SetPixel(x, y, Color.FromArgb(pixel[3], pixel[0], pixel[1], pixel[2]));
+                        }
+                    }
+
+                    result.Save(outputFile, ImageFormat.Png);
+                }
+
+                Console.WriteLine("Wrote " + outputFile + ", " + size.Width + "x" + size.Height);
+            }
+
             return 0;
         }
 

@@ -1,4 +1,5 @@
 using PaintDotNet;
+using PaintDotNet.Direct2D1;
 using PaintDotNet.Effects;
 using PaintDotNet.Effects.Gpu;
 using PaintDotNet.IndirectUI;
@@ -8,6 +9,7 @@ using System.Drawing;
 using System.Linq;
 using System.Reflection;
 using Xunit;
+using static ApplyMaskEffect.ApplyMaskEffectPlugin;
 
 namespace ApplyMaskEffect.Tests
 {
@@ -64,6 +66,48 @@ namespace ApplyMaskEffect.Tests
             PropertyBasedGpuImageEffect effect = OpenDocument(2, new Bitmap(1, 1), new Bitmap(1, 1), new Bitmap(1, 1));
 
             Assert.Equal(2, effect.CreatePropertyCollection()["MaskLayer"].Value);
+        }
+
+        // The current layer has two pixels of alpha 0.6 and 1; the mask's are gray 0.8 with alpha
+        // 0.4, and gray 0.2 with alpha 1. A mask layer past the last one is the top layer.
+        [Theory]
+        [InlineData(MaskTypes.ShadesOfGray, MethodTypes.Replace, false, 1, 0.8, 0.2)]
+        [InlineData(MaskTypes.Alpha, MethodTypes.Replace, false, 1, 0.4, 1.0)]
+        [InlineData(MaskTypes.ShadesOfGray, MethodTypes.Minimum, false, 1, 0.6, 0.2)]
+        [InlineData(MaskTypes.ShadesOfGray, MethodTypes.Multiply, false, 1, 0.48, 0.2)]
+        [InlineData(MaskTypes.ShadesOfGray, MethodTypes.Replace, true, 1, 0.2, 0.8)]
+        [InlineData(MaskTypes.ShadesOfGray, MethodTypes.Replace, false, 5, 0.8, 0.2)]
+        public void RenderTakesAlphaFromTheMaskAndKeepsTheColours(MaskTypes maskType, MethodTypes method, bool invert, int maskLayer, double alpha0, double alpha1)
+        {
+            Color[] colours = { Color.FromArgb(153, 10, 20, 30), Color.FromArgb(255, 200, 100, 50) };
+            PropertyBasedGpuImageEffect effect = OpenDocument(0, Pixels(colours), Pixels(Color.FromArgb(102, 204, 204, 204), Color.FromArgb(255, 51, 51, 51)));
+            PropertyCollection props = effect.CreatePropertyCollection();
+            props["MaskLayer"].Value = maskLayer;
+            props["MaskType"].Value = maskType;
+            props["Method"].Value = method;
+            props["Invert"].Value = invert;
+            effect.Token = props;
+
+            Assert.Equal(GpuEffectAlphaMode.Straight, effect.InitializeRenderInfo().OutputAlphaMode);
+            IDeviceImage output = effect.CreateOutput(new DeviceContext());
+            double[] alphas = { alpha0, alpha1 };
+            for (int x = 0; x < 2; x++)
+            {
+                float[] pixel = output.GetPixel(x, 0);
+                Assert.Equal(new int[] { colours[x].R, colours[x].G, colours[x].B }, pixel.Take(3).Select(channel => (int)Math.Round(channel * 255)));
+                Assert.Equal(alphas[x], pixel[3], 3);
+            }
+        }
+
+        private static Bitmap Pixels(params Color[] colours)
+        {
+            Bitmap bitmap = new Bitmap(colours.Length, 1);
+            for (int x = 0; x < colours.Length; x++)
+            {
+                bitmap.SetPixel(x, 0, colours[x]);
+            }
+
+            return bitmap;
         }
 
         private static PropertyBasedGpuImageEffect OpenDocument(int currentLayer, params Bitmap[] layers)
