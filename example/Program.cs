@@ -20,12 +20,13 @@ namespace ApplyMaskExample
 {
     public static class Program
     {
-        public static int Main(string[] args)
+        public static void Main(string[] args)
         {
             List<EffectLayer> layers = new List<EffectLayer>();
             List<string> settings = new List<string>();
             int currentLayer = 0;
             string outputFile = null;
+            bool helpWindow = false;
             Size size = Size.Empty;
             for (int i = 0; i < args.Length; i++)
             {
@@ -37,6 +38,10 @@ namespace ApplyMaskExample
                 {
                     outputFile = args[++i];
                 }
+                else if (args[i] == "--help-window")
+                {
+                    helpWindow = true;
+                }
                 else if (args[i].Contains("="))
                 {
                     settings.Add(args[i]);
@@ -47,12 +52,6 @@ namespace ApplyMaskExample
                     size = bitmap.Size;
                     layers.Add(new EffectLayer(Path.GetFileNameWithoutExtension(args[i]), bitmap));
                 }
-            }
-
-            if (layers.Count == 0)
-            {
-                Console.WriteLine("usage: ApplyMaskExample.exe LAYER.png... [--layer N] [--out RESULT.png] [Name=Value]...");
-                return 1;
             }
 
             Assembly plugin = Assembly.LoadFrom(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ApplyMask.dll"));
@@ -81,7 +80,12 @@ namespace ApplyMaskExample
                 }
             }
 
-            // Taken as given, like a saved token: the effect itself handles a value out of range.
+            if (helpWindow)
+            {
+                effect.ClickHelpButton(null, window);
+            }
+
+            // Taken as given, like a saved token: the effect clamps a value out of range itself.
             foreach (string[] setting in settings.Select(s => s.Split(new char[] { '=' }, 2)))
             {
                 Property property = props[setting[0]];
@@ -111,8 +115,6 @@ namespace ApplyMaskExample
 
                 Console.WriteLine("Wrote " + outputFile + ", " + size.Width + "x" + size.Height);
             }
-
-            return 0;
         }
 
         private static string DisplayName(PropertyControlInfo control, object value)

@@ -179,8 +179,10 @@ namespace ApplyMaskEffect
                 btn_HelpBoxOKButton = new Button();
                 btn_HelpBoxOKButton.AutoSize = true;
                 btn_HelpBoxOKButton.Text = LoadLocalizedString("user32.dll", 800, "OK");
-                // Cancel makes the OK button close the dialog, and Escape does the same.
+                // Cancel makes the OK button close the dialog, and as the form's CancelButton it
+                // takes Escape too.
                 btn_HelpBoxOKButton.DialogResult = DialogResult.Cancel;
+                quickHelpForm.CancelButton = btn_HelpBoxOKButton;
                 btn_HelpBoxOKButton.Size = new Size(84, 24);
                 btn_HelpBoxOKButton.Location = new Point(472, 359);
                 btn_HelpBoxOKButton.Anchor = (AnchorStyles.Bottom | AnchorStyles.Right);

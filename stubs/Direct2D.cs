@@ -165,10 +165,7 @@ namespace PaintDotNet.Direct2D1.Effects
         {
         }
 
-        public GrayscaleEffect Properties
-        {
-            get { return this; }
-        }
+        public GrayscaleEffect Properties => this;
 
         public override float[] GetPixel(int x, int y)
         {
@@ -185,10 +182,7 @@ namespace PaintDotNet.Direct2D1.Effects
         {
         }
 
-        public ColorMatrixEffect Properties
-        {
-            get { return this; }
-        }
+        public ColorMatrixEffect Properties => this;
 
         public EffectProperty<ColorMatrixAlphaMode> AlphaMode { get; } = new EffectProperty<ColorMatrixAlphaMode>();
 
@@ -221,10 +215,7 @@ namespace PaintDotNet.Direct2D1.Effects
         {
         }
 
-        public InvertAlphaEffect Properties
-        {
-            get { return this; }
-        }
+        public InvertAlphaEffect Properties => this;
 
         public EffectProperty<InvertAlphaAlphaMode> AlphaMode { get; } = new EffectProperty<InvertAlphaAlphaMode>();
 
@@ -242,10 +233,7 @@ namespace PaintDotNet.Direct2D1.Effects
         {
         }
 
-        public InputSelectorEffect Properties
-        {
-            get { return this; }
-        }
+        public InputSelectorEffect Properties => this;
 
         public EffectProperty<int> Index { get; } = new EffectProperty<int>();
 
@@ -255,7 +243,7 @@ namespace PaintDotNet.Direct2D1.Effects
         }
     }
 
-    /// <summary>Minimum, its only function here, of the two inputs, channel by channel.</summary>
+    /// <summary>Minimum, its only function, channel by channel.</summary>
     public class HlslBinaryFunctionEffect : DeviceEffect
     {
         public HlslBinaryFunctionEffect(IDeviceContext deviceContext)
@@ -263,10 +251,7 @@ namespace PaintDotNet.Direct2D1.Effects
         {
         }
 
-        public HlslBinaryFunctionEffect Properties
-        {
-            get { return this; }
-        }
+        public HlslBinaryFunctionEffect Properties => this;
 
         public EffectProperty<HlslBinaryFunction> Function { get; } = new EffectProperty<HlslBinaryFunction>();
 
@@ -278,7 +263,7 @@ namespace PaintDotNet.Direct2D1.Effects
         }
     }
 
-    /// <summary>Multiply, its only operator here, of the two inputs, channel by channel.</summary>
+    /// <summary>Multiply, its only operator, channel by channel.</summary>
     public class HlslBinaryOperatorEffect : DeviceEffect
     {
         public HlslBinaryOperatorEffect(IDeviceContext deviceContext)
@@ -286,10 +271,7 @@ namespace PaintDotNet.Direct2D1.Effects
         {
         }
 
-        public HlslBinaryOperatorEffect Properties
-        {
-            get { return this; }
-        }
+        public HlslBinaryOperatorEffect Properties => this;
 
         public EffectProperty<HlslBinaryOperator> Operator { get; } = new EffectProperty<HlslBinaryOperator>();
 
@@ -308,10 +290,7 @@ namespace PaintDotNet.Direct2D1.Effects
         {
         }
 
-        public InputSwizzleEffect Properties
-        {
-            get { return this; }
-        }
+        public InputSwizzleEffect Properties => this;
 
         public EffectProperty<InputSwizzleAlphaMode> AlphaMode { get; } = new EffectProperty<InputSwizzleAlphaMode>();
 

@@ -17,7 +17,6 @@ namespace PaintDotNet.Effects
     [Flags]
     public enum EffectFlags
     {
-        None = 0,
         Configurable = 1
     }
 
@@ -98,10 +97,7 @@ namespace PaintDotNet.Effects.Gpu
         public EffectFlags Flags { get; set; }
     }
 
-    /// <summary>
-    /// The plugin overrides the protected members; the host sets Services, Environment and Token
-    /// and calls the public ones, in the order that Paint.NET does.
-    /// </summary>
+    /// <summary>The host sets Services, Environment and Token, and calls the public members.</summary>
     public abstract class PropertyBasedGpuImageEffect
     {
         protected PropertyBasedGpuImageEffect(string name, Image image, string subMenuName, GpuImageEffectOptions options)
@@ -148,11 +144,7 @@ namespace PaintDotNet.Effects.Gpu
             return props;
         }
 
-        /// <summary>
-        /// The dialog's help button: with CustomViaCallback, the effect's private
-        /// OnWindowHelpButtonClicked(IWin32Window, string) is found by name and signature and
-        /// called with the WindowHelpContent value.
-        /// </summary>
+        /// <summary>The dialog's help button, for the help type CustomViaCallback.</summary>
         public void ClickHelpButton(IWin32Window owner, PropertyCollection windowProperties)
         {
             if ((WindowHelpContentType)windowProperties[ControlInfoPropertyNames.WindowHelpContentType].Value == WindowHelpContentType.CustomViaCallback)

@@ -18,7 +18,6 @@ namespace PaintDotNet
         Uri WebsiteUri { get; }
     }
 
-    [AttributeUsage(AttributeTargets.Class)]
     public class PluginSupportInfoAttribute : Attribute
     {
         public PluginSupportInfoAttribute(Type pluginSupportInfoType)
@@ -44,10 +43,7 @@ namespace PaintDotNet
         }
     }
 
-    /// <summary>
-    /// The host's part: finds the effect class in a plugin assembly, creates it with its public
-    /// parameterless constructor, and creates the about-box info that its attribute names.
-    /// </summary>
+    /// <summary>The host's loading of an effect and of its about box.</summary>
     public static class PluginLoader
     {
         public static PropertyBasedGpuImageEffect CreateEffect(Assembly assembly)

@@ -1,13 +1,17 @@
 using PaintDotNet;
+using PaintDotNet.AppModel;
 using PaintDotNet.Direct2D1;
 using PaintDotNet.Effects;
 using PaintDotNet.Effects.Gpu;
 using PaintDotNet.IndirectUI;
 using PaintDotNet.PropertySystem;
 using System;
+using System.ComponentModel.Design;
 using System.Drawing;
+using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Windows.Forms;
 using Xunit;
 using static ApplyMaskEffect.ApplyMaskEffectPlugin;
 
@@ -43,9 +47,10 @@ namespace ApplyMaskEffect.Tests
         }
 
         [Fact]
-        public void DialogShowsTheLayersWithTheOneAboveAsDefaultMask()
+        public void DialogShowsTheLayersWithTheOneAboveOrOnTopTheCurrentAsDefaultMask()
         {
-            PropertyBasedGpuImageEffect effect = OpenDocument(0, new Bitmap(1, 1), new Bitmap(1, 1), new Bitmap(1, 1));
+            Bitmap blank = new Bitmap(1, 1);
+            PropertyBasedGpuImageEffect effect = OpenDocument(0, blank, blank, blank);
             ControlInfo dialog = effect.CreateConfigUI(effect.CreatePropertyCollection());
             PropertyCollection window = effect.CreateWindowProperties();
 
@@ -58,14 +63,7 @@ namespace ApplyMaskEffect.Tests
             Assert.Equal("ElvoZa's Apply Alpha Mask v6.0", window[ControlInfoPropertyNames.WindowTitle].Value);
             Assert.Equal(WindowHelpContentType.CustomViaCallback, window[ControlInfoPropertyNames.WindowHelpContentType].Value);
             Assert.Equal("ApplyMaskEffect.ApplyMask.rtz", window[ControlInfoPropertyNames.WindowHelpContent].Value);
-        }
-
-        [Fact]
-        public void OnTheTopLayerTheMaskDefaultsToTheCurrentLayer()
-        {
-            PropertyBasedGpuImageEffect effect = OpenDocument(2, new Bitmap(1, 1), new Bitmap(1, 1), new Bitmap(1, 1));
-
-            Assert.Equal(2, effect.CreatePropertyCollection()["MaskLayer"].Value);
+            Assert.Equal(2, OpenDocument(2, blank, blank, blank).CreatePropertyCollection()["MaskLayer"].Value);
         }
 
         // The current layer has two pixels of alpha 0.6 and 1; the mask's are gray 0.8 with alpha
@@ -97,6 +95,53 @@ namespace ApplyMaskEffect.Tests
                 Assert.Equal(new int[] { colours[x].R, colours[x].G, colours[x].B }, pixel.Take(3).Select(channel => (int)Math.Round(channel * 255)));
                 Assert.Equal(alphas[x], pixel[3], 3);
             }
+        }
+
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void HelpWindowShowsTheHelpOpensItsLinkAndClosesThroughOkOrEscape(bool escape)
+        {
+            PropertyBasedGpuImageEffect effect = OpenDocument(0, new Bitmap(1, 1));
+            ServiceContainer services = new ServiceContainer();
+            services.AddService(typeof(IShellService), new ShellService());
+            effect.Services = services;
+            TextWriter standardOutput = Console.Out;
+            StringWriter output = new StringWriter();
+            Console.SetOut(output);
+            string shown = null;
+            Timer timer = new Timer();
+            timer.Tick += (sender, e) =>
+            {
+                Form form = Application.OpenForms[0];
+                if (shown != null)
+                {
+                    form.Close();
+                    shown = "still open";
+                    return;
+                }
+
+                RichTextBox help = form.Controls.OfType<RichTextBox>().Single();
+                shown = form.Text + ": " + help.Text;
+                typeof(RichTextBox).GetMethod("OnLinkClicked", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(help, new object[] { new LinkClickedEventArgs("https://ElvoZa.com/pdn") });
+                if (escape)
+                {
+                    typeof(Form).GetMethod("ProcessDialogKey", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(form, new object[] { Keys.Escape });
+                }
+                else
+                {
+                    form.Controls.OfType<Button>().Single().PerformClick();
+                }
+            };
+            timer.Start();
+
+            effect.ClickHelpButton(null, effect.CreateWindowProperties());
+            timer.Dispose();
+            Console.SetOut(standardOutput);
+
+            Assert.StartsWith("Apply Mask - Help: Apply Mask", shown);
+            Assert.Contains("Mask type: Shades of gray", shown);
+            Assert.Equal("LaunchUrl: https://ElvoZa.com/pdn", output.ToString().Trim());
         }
 
         private static Bitmap Pixels(params Color[] colours)
