@@ -54,6 +54,12 @@ namespace ApplyMaskExample
                 }
             }
 
+            if (layers.Count == 0)
+            {
+                Console.WriteLine("usage: ApplyMaskExample.exe LAYER.png... [--layer N] [--out FILE] [--help-window] [Name=Value]...");
+                return;
+            }
+
             Assembly plugin = Assembly.LoadFrom(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ApplyMask.dll"));
             PropertyBasedGpuImageEffect effect = PluginLoader.CreateEffect(plugin);
             Console.WriteLine("Menu: Effects > " + effect.SubMenuName + " > " + effect.Name + ", icon " + effect.Image.Width + "x" + effect.Image.Height);
