@@ -34,6 +34,9 @@ namespace ApplyMaskEffect
         [DllImport("user32.dll", CharSet = CharSet.Unicode)]
         private static extern int LoadString(IntPtr hInstance, uint uID, StringBuilder lpBuffer, int nBufferMax);
 
+        [DllImport("user32.dll")]
+        private static extern bool DestroyIcon(IntPtr hIcon);
+
         public ApplyMaskEffectPlugin()
             : base(StaticName, StaticIcon, SubmenuName, new GpuImageEffectOptions() { Flags = EffectFlags.Configurable })
         {
@@ -167,9 +170,13 @@ namespace ApplyMaskEffect
                 quickHelpForm.StartPosition = FormStartPosition.CenterParent;
 
                 // Every call to StaticIcon creates a new Bitmap from the embedded PNG.
-                if (StaticIcon != null)
+                Bitmap icon = (Bitmap)StaticIcon;
+                IntPtr iconHandle = IntPtr.Zero;
+                if (icon != null)
                 {
-                    quickHelpForm.Icon = Icon.FromHandle(((Bitmap)StaticIcon).GetHicon());
+                    iconHandle = icon.GetHicon();
+                    quickHelpForm.Icon = Icon.FromHandle(iconHandle);
+                    icon.Dispose();
                 }
                 else
                 {
@@ -209,6 +216,7 @@ namespace ApplyMaskEffect
 
                 quickHelpForm.ResumeLayout();
                 quickHelpForm.ShowDialog();
+                DestroyIcon(iconHandle);
             }
         }
         #endregion

@@ -22,7 +22,6 @@ namespace PaintDotNet.Direct2D1
         float[] GetPixel(int x, int y);
     }
 
-    /// <summary>A layer's image, read from a bitmap that the host made.</summary>
     public class BitmapImage : IDeviceImage
     {
         private readonly Bitmap bitmap;

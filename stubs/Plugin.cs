@@ -43,7 +43,6 @@ namespace PaintDotNet
         }
     }
 
-    /// <summary>The host's loading of an effect and of its about box.</summary>
     public static class PluginLoader
     {
         public static PropertyBasedGpuImageEffect CreateEffect(Assembly assembly)
