@@ -103,12 +103,12 @@ namespace ApplyMaskEffect
         /// </summary>
         public static string DecompressString(string compressedText)
         {
-            byte[] delta = Convert.FromBase64String(compressedText);
+            byte[] data = Convert.FromBase64String(compressedText);
 
             using (MemoryStream stream = new MemoryStream())
             {
-                int size = BitConverter.ToInt32(delta, 0);
-                stream.Write(delta, 4, delta.Length - 4);
+                int size = BitConverter.ToInt32(data, 0);
+                stream.Write(data, 4, data.Length - 4);
 
                 byte[] buffer = new byte[size];
                 Span<byte> bufferSpan = buffer;
@@ -349,10 +349,10 @@ namespace ApplyMaskEffect
             // The saved index may point past the last layer if layers were removed since the value
             // was stored, so it is clamped to 0..Count-1.
             maskLayerIndex = Math.Max(Math.Min(Environment.Document.Layers.Count - 1, maskLayerIndex), 0);
-            IDeviceImage sourceImage = Environment.Document.Layers[maskLayerIndex].Image;
+            IDeviceImage maskImage = Environment.Document.Layers[maskLayerIndex].Image;
 
             GrayscaleEffect grayscale = new GrayscaleEffect(deviceContext);
-            grayscale.Properties.Input.Set(sourceImage, true);
+            grayscale.Properties.Input.Set(maskImage, true);
 
             InputSelectorEffect maskSelectEffect = new InputSelectorEffect(deviceContext);
 
