@@ -111,7 +111,6 @@ namespace ApplyMaskEffect
                 stream.Write(data, 4, data.Length - 4);
 
                 byte[] buffer = new byte[size];
-                Span<byte> bufferSpan = buffer;
                 // The stream has to be rewound after writing, or GZip would start reading at the
                 // end and get nothing.
                 stream.Position = 0;
@@ -122,9 +121,9 @@ namespace ApplyMaskEffect
 
                     // A single Read call may return fewer bytes than asked for, so reading repeats
                     // until the buffer is full or the stream ends.
-                    while (offset < bufferSpan.Length)
+                    while (offset < buffer.Length)
                     {
-                        int read = gzip.Read(bufferSpan.Slice(offset));
+                        int read = gzip.Read(buffer, offset, buffer.Length - offset);
 
                         if (read == 0)
                         {
@@ -142,12 +141,11 @@ namespace ApplyMaskEffect
         private void OnWindowHelpButtonClicked(IWin32Window owner, string helpContent)
         {
             Assembly thisAssembly = Assembly.GetExecutingAssembly();
-            string resourceName = helpContent;
             string rtzCompressedContent = "";
 
             // The resource name comes from WindowHelpContent, so it must match the embedded
             // resource name exactly, or the stream will be null.
-            using (Stream stream = thisAssembly.GetManifestResourceStream(resourceName))
+            using (Stream stream = thisAssembly.GetManifestResourceStream(helpContent))
             {
                 using (StreamReader reader = new StreamReader(stream))
                 {
