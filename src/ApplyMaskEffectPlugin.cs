@@ -12,7 +12,6 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
 using System.IO.Compression;
-using System.Linq;
 using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Text;
@@ -277,7 +276,7 @@ namespace ApplyMaskEffect
             props.Add(new StringProperty(PropertyNames.CurrentLayer, ""));
             // The choices are layer indexes 0..Count-1; OnCreateConfigUI maps each one to that
             // layer's name for display.
-            props.Add(new StaticListChoiceProperty(PropertyNames.MaskLayer, Enumerable.Range(0, Environment.Document.Layers.Count).Cast<object>().ToArray(), sourceLayerIndex));
+            props.Add(new StaticListChoiceProperty(PropertyNames.MaskLayer, indexes, sourceLayerIndex));
             props.Add(StaticListChoiceProperty.CreateForEnum<MaskTypes>(PropertyNames.MaskType, MaskTypes.ShadesOfGray, false));
             props.Add(StaticListChoiceProperty.CreateForEnum<MethodTypes>(PropertyNames.Method, MethodTypes.Replace, false));
             props.Add(new BooleanProperty(PropertyNames.Invert, false));
