@@ -339,8 +339,8 @@ namespace ApplyMaskEffect
         protected override IDeviceImage OnCreateOutput(IDeviceContext deviceContext)
         {
             int maskLayerIndex = (int)Token.GetProperty<StaticListChoiceProperty>(PropertyNames.MaskLayer).Value;
-            int maskType = (int)Token.GetProperty<StaticListChoiceProperty>(PropertyNames.MaskType).Value;
-            int method = (int)Token.GetProperty<StaticListChoiceProperty>(PropertyNames.Method).Value;
+            MaskTypes maskType = (MaskTypes)Token.GetProperty<StaticListChoiceProperty>(PropertyNames.MaskType).Value;
+            MethodTypes method = (MethodTypes)Token.GetProperty<StaticListChoiceProperty>(PropertyNames.Method).Value;
             bool invert = Token.GetProperty<BooleanProperty>(PropertyNames.Invert).Value;
 
             // The saved index may point past the last layer if layers were removed since the value
@@ -353,9 +353,9 @@ namespace ApplyMaskEffect
 
             InputSelectorEffect maskSelectEffect = new InputSelectorEffect(deviceContext);
 
-            // MaskType 0 is ShadesOfGray; any other value uses the grayscale image as is, so its
-            // alpha channel stays the mask layer's own alpha.
-            if (maskType == 0)
+            // For Alpha the grayscale image is used as is, so its alpha channel stays the mask
+            // layer's own alpha.
+            if (maskType == MaskTypes.ShadesOfGray)
             {
                 var colorMatrixEffect = new ColorMatrixEffect(deviceContext);
                 colorMatrixEffect.Properties.AlphaMode.SetValue(ColorMatrixAlphaMode.Straight);
@@ -423,8 +423,7 @@ namespace ApplyMaskEffect
 
             swizzle.InputCount = 2;
             swizzle.SetInput(0, Environment.SourceImage, true);
-            // Method 0 is Replace, 1 is Minimum, and any other value falls back to Multiply.
-            if (method == 0)
+            if (method == MethodTypes.Replace)
             {
                 if (invert)
                 {
@@ -435,7 +434,7 @@ namespace ApplyMaskEffect
                     swizzle.SetInput(1, maskSelectEffect, true);
                 }
             }
-            else if (method == 1)
+            else if (method == MethodTypes.Minimum)
             {
                 swizzle.SetInput(1, minimum, true);
             }
