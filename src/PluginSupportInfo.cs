@@ -6,8 +6,8 @@ namespace ApplyMaskEffect
 {
     /// <summary>
     /// Supplies the plugin's about-box details. Most values are read from assembly attributes, and
-    /// each getter assumes its attribute is present, since a missing one makes the cast result null
-    /// and the property access throw.
+    /// each getter assumes its attribute is present, since a missing one gives null and the
+    /// property access throws.
     /// </summary>
     public class PluginSupportInfo : IPluginSupportInfo
     {
@@ -15,7 +15,7 @@ namespace ApplyMaskEffect
         {
             get
             {
-                return ((AssemblyCopyrightAttribute)GetType().Assembly.GetCustomAttribute(typeof(AssemblyCopyrightAttribute))).Copyright;
+                return GetType().Assembly.GetCustomAttribute<AssemblyCopyrightAttribute>().Copyright;
             }
         }
 
@@ -23,7 +23,7 @@ namespace ApplyMaskEffect
         {
             get
             {
-                return ((AssemblyDescriptionAttribute)GetType().Assembly.GetCustomAttribute(typeof(AssemblyDescriptionAttribute))).Description;
+                return GetType().Assembly.GetCustomAttribute<AssemblyDescriptionAttribute>().Description;
             }
         }
 
@@ -31,7 +31,7 @@ namespace ApplyMaskEffect
         {
             get
             {
-                return ((AssemblyProductAttribute)GetType().Assembly.GetCustomAttribute(typeof(AssemblyProductAttribute))).Product;
+                return GetType().Assembly.GetCustomAttribute<AssemblyProductAttribute>().Product;
             }
         }
 
