@@ -255,7 +255,7 @@ namespace ApplyMaskEffect
         {
             List<Property> props = new List<Property>();
 
-            int sourceLayerIndex = Environment.SourceLayerIndex;
+            int defaultMaskIndex = Environment.SourceLayerIndex;
             int layerCount = Environment.Document.Layers.Count;
 
             object[] indexes = new object[layerCount];
@@ -266,9 +266,9 @@ namespace ApplyMaskEffect
 
             // The default mask is the layer just above the current one. On the top layer the index
             // stays unchanged, so the mask defaults to the current layer itself.
-            if (sourceLayerIndex < layerCount - 1)
+            if (defaultMaskIndex < layerCount - 1)
             {
-                sourceLayerIndex += 1;
+                defaultMaskIndex += 1;
             }
 
             // Holds no value; its control is turned into a label showing the current layer's name
@@ -276,7 +276,7 @@ namespace ApplyMaskEffect
             props.Add(new StringProperty(PropertyNames.CurrentLayer, ""));
             // The choices are layer indexes 0..Count-1; OnCreateConfigUI maps each one to that
             // layer's name for display.
-            props.Add(new StaticListChoiceProperty(PropertyNames.MaskLayer, indexes, sourceLayerIndex));
+            props.Add(new StaticListChoiceProperty(PropertyNames.MaskLayer, indexes, defaultMaskIndex));
             props.Add(StaticListChoiceProperty.CreateForEnum<MaskTypes>(PropertyNames.MaskType, MaskTypes.ShadesOfGray, false));
             props.Add(StaticListChoiceProperty.CreateForEnum<MethodTypes>(PropertyNames.Method, MethodTypes.Replace, false));
             props.Add(new BooleanProperty(PropertyNames.Invert, false));
